@@ -209,7 +209,7 @@ namespace PackageRegistrator
 
                     // An async operation may have already completed (if the app package was already staged),
                     // so check for this condition before waiting on the operation to complete.
-                    if (deploymentOperation.Status == Windows.Foundation.AsyncStatus.Started)
+                    if (deploymentOperation.Status == AsyncStatus.Started)
                     {
                         // Need to wait for completed event
                         Console.WriteLine("Waiting for package registration to complete...");
@@ -219,17 +219,17 @@ namespace PackageRegistrator
 
                 // Only Error raises; a Canceled or unknown status prints a message and still
                 // returns normally, so Main exits with 0 in those cases.
-                if (deploymentOperation.Status == Windows.Foundation.AsyncStatus.Error)
+                if (deploymentOperation.Status == AsyncStatus.Error)
                 {
                     var deploymentResult = deploymentOperation.GetResults();
                     throw new Exception($"Installation Error: {deploymentOperation.ErrorCode}\n" +
                         $"Detailed Error Text: {deploymentResult.ErrorText}\n");
                 }
-                else if (deploymentOperation.Status == Windows.Foundation.AsyncStatus.Canceled)
+                else if (deploymentOperation.Status == AsyncStatus.Canceled)
                 {
                     Console.WriteLine("Package registration canceled");
                 }
-                else if (deploymentOperation.Status == Windows.Foundation.AsyncStatus.Completed)
+                else if (deploymentOperation.Status == AsyncStatus.Completed)
                 {
                     Console.WriteLine("Package Registration succeeded!");
                 }
@@ -278,18 +278,18 @@ namespace PackageRegistrator
 
                 // An async operation may have already completed (if the app package was already staged),
                 // so check for this condition before waiting on the operation to complete.
-                if (deploymentOperation.Status == Windows.Foundation.AsyncStatus.Started)
+                if (deploymentOperation.Status == AsyncStatus.Started)
                 {
                     opCompletedEvent.WaitOne();
                 }
 
-                if (deploymentOperation.Status == Windows.Foundation.AsyncStatus.Error)
+                if (deploymentOperation.Status == AsyncStatus.Error)
                 {
                     var deploymentResult = deploymentOperation.GetResults();
                     throw new Exception($"Uninstallation Error: {deploymentOperation.ErrorCode}\n" +
                         $"Detailed Error Text: {deploymentResult.ErrorText}\n");
                 }
-                else if (deploymentOperation.Status == Windows.Foundation.AsyncStatus.Completed)
+                else if (deploymentOperation.Status == AsyncStatus.Completed)
                 {
                     Console.WriteLine("Package Uninstallation succeeded!");
                 }
