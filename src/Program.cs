@@ -71,7 +71,6 @@ namespace PackageRegistrator
                     }
                     else if (cmdArgs[0] == "/unregall")
                     {
-                        unregister = false;
                         unregisterAll = true;
                     }
 
