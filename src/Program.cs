@@ -340,7 +340,7 @@ namespace PackageRegistrator
         static bool CheckInstallationBlockingRegistryKeys(out string errorMessage)
         {
             const string baseKey = @"SOFTWARE\Policies\Microsoft\Windows\Appx\";
-            const string userKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\AppModelUnlock";
+            const string unlockKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\AppModelUnlock";
             const string CheckBlockAllTrustedApps = "AllowAllTrustedApps";
             const string CheckAllowDevelopmentWithoutDevLicense = "AllowDevelopmentWithoutDevLicense";
 
@@ -350,7 +350,7 @@ namespace PackageRegistrator
             if (CheckRegistryKey(baseKey, CheckBlockAllTrustedApps, 0))
             {
                 if (!CheckRegistryKey(baseKey, CheckAllowDevelopmentWithoutDevLicense, 1) &&
-                    !CheckRegistryKey(userKey, CheckAllowDevelopmentWithoutDevLicense, 1))
+                    !CheckRegistryKey(unlockKey, CheckAllowDevelopmentWithoutDevLicense, 1))
                 {
                     errorMessage = string.Format("Installation is forbidden due to {0} policy", CheckBlockAllTrustedApps);
 
@@ -367,14 +367,14 @@ namespace PackageRegistrator
             // Always reads the 64-bit HKLM view, so the policy values are found even when this
             // process runs as 32-bit.
             using (var rootKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (var appxKey = rootKey.OpenSubKey(key))
+            using (var policyKey = rootKey.OpenSubKey(key))
             {
-                if (appxKey == null)
+                if (policyKey == null)
                 {
                     return false;
                 }
 
-                var value = appxKey.GetValue(name);
+                var value = policyKey.GetValue(name);
                 if (value == null)
                 {
                     return false;
